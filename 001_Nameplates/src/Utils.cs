@@ -99,11 +99,10 @@ namespace Nameplates
                 LineFont.Clear();
                 CornerType = null;
                 CornerNumber = null;
+                FirstLine = null;
 
 
 
-                // FirstLine is only reset after this check, so blank input leaves the previous
-                // call's FirstLine in place.
                 if (string.IsNullOrWhiteSpace(input))
                     return null;
 
@@ -112,7 +111,6 @@ namespace Nameplates
                 var lines = input.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
                 // **Ensure Corner line appears first**
                 bool CornerLineExists = false;
-                FirstLine = null;
 
                 foreach (var line in lines)
                 {
@@ -140,10 +138,10 @@ namespace Nameplates
                         CornerNumber = number;
                         CornerType = letter;
 
-                        // Drops as many trailing characters as the number and letter hold so the
-                        // new values can be appended, e.g. "Corner 12B" with NewCorner "8" becomes
-                        // "Corner 8B".
-                        string linezero = line.Remove(line.Length - CornerNumber.Length - CornerType.Length);
+                        // Drops the trailing characters that the number and letter take in the line
+                        // so the new values can be appended, e.g. "Corner 12B" with NewCorner "8"
+                        // becomes "Corner 8B".
+                        string linezero = line.Remove(line.Length - match.Groups[1].Length - match.Groups[2].Length);
                         if (NewCorner != null) //overrite
                         {
                             CornerNumber = NewCorner;
@@ -171,7 +169,7 @@ namespace Nameplates
                     else if (line.StartsWith("sep", StringComparison.OrdinalIgnoreCase))
                     {
                         // Handle Separator lines like "sep1.4" or "sep2.0"
-                        var match = System.Text.RegularExpressions.Regex.Match(line, @"(?i)^sep.*?(?<num>\d+)");
+                        var match = System.Text.RegularExpressions.Regex.Match(line, @"(?i)^sep.*?(?<num>\d+(?:\.\d+)?)");
                         // A "sep" line with no digit is neither stored nor written to the output.
                         if (match.Success)
                         {
