@@ -21,10 +21,10 @@ public class XcsProcessorTests : IDisposable
         $$$"""{"data":{"value":[["c1",{"displays":{"value":[{{{string.Join(",", entries.Select(e => $"[\"{e.id}\",{e.cfg}]"))}}}]}}]]}}""";
 
     (string summary, JsonObject root) Run(string displays, string svgBody, string svgSize = Square,
-        string device = "null", string layerData = RedLayer)
+        string device = "null")
     {
         string xcs = Path.Combine(dir, "in.xcs"), svg = Path.Combine(dir, "in.svg"), output = Path.Combine(dir, "out.xcs");
-        File.WriteAllText(xcs, $$"""{"canvasId":"c1","canvas":[{"layerData":{{{layerData}}}{{displays}}}],"device":{{device}}}""");
+        File.WriteAllText(xcs, $$"""{"canvasId":"c1","canvas":[{"layerData":{{{RedLayer}}}{{displays}}}],"device":{{device}}}""");
         File.WriteAllText(svg, $"""<svg xmlns="http://www.w3.org/2000/svg" {svgSize}>{svgBody}</svg>""");
         string summary = XcsProcessor.Process(xcs, svg, output);
         return (summary, JsonNode.Parse(File.ReadAllText(output))!.AsObject());
@@ -35,9 +35,11 @@ public class XcsProcessorTests : IDisposable
     static List<JsonNode> NewDisplays(JsonObject root) =>
         Displays(root).Where(d => (string?)d!["type"] == "PATH").ToList()!;
 
+    static JsonArray ConfigPairs(JsonObject root) =>
+        root["device"]!["data"]!["value"]![0]![1]!["displays"]!["value"]!.AsArray();
+
     static JsonNode? ConfigOf(JsonObject root, JsonNode display) =>
-        root["device"]!["data"]!["value"]![0]![1]!["displays"]!["value"]!.AsArray()
-            .FirstOrDefault(p => (string?)p![0] == (string?)display["id"])?[1];
+        ConfigPairs(root).FirstOrDefault(p => (string?)p![0] == (string?)display["id"])?[1];
 
     static void AssertBox(JsonNode d, double x, double y, double w, double h)
     {
@@ -65,8 +67,9 @@ public class XcsProcessorTests : IDisposable
         var added = Assert.Single(NewDisplays(root));
         AssertBox(added, 30, 30, 40, 20);
         Assert.Equal(["frame", (string)added["id"]!], Displays(root).Select(d => (string)d!["id"]!));
-        Assert.Equal(50, (int)ConfigOf(root, added)!["power"]!);
-        Assert.False((bool)ConfigOf(root, added)!["isFill"]!);
+        var config = ConfigOf(root, added)!;
+        Assert.Equal(50, (int)config["power"]!);
+        Assert.False((bool)config["isFill"]!);
     }
 
     [Fact]
@@ -149,8 +152,7 @@ public class XcsProcessorTests : IDisposable
             ("ignored", """{"processingType":"VECTOR_CUTTING","processIgnore":true}"""),
             ("engraved", """{"processingType":"FILL_VECTOR_ENGRAVING","processIgnore":false,"power":30}""")));
 
-        var pairs = root["device"]!["data"]!["value"]![0]![1]!["displays"]!["value"]!.AsArray();
-        Assert.Equal(3, pairs.Count);
+        Assert.Equal(3, ConfigPairs(root).Count);
         Assert.Equal(100, (int)ConfigOf(root, Displays(root)[0]!)!["power"]!);
         Assert.All(NewDisplays(root), d =>
         {
