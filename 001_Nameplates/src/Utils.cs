@@ -48,8 +48,9 @@ namespace Nameplates
                     colorLayers[key].Children.Add(el);
                 }
 
-                // Recurse into existing groups / nested nodes
-                if (el.Children.Count > 0)
+                // Recurse into existing groups / nested nodes; what a <defs> holds is never drawn
+                // and stays there.
+                if (el.Children.Count > 0 && !(el is SvgDefinitionList))
                 {
                     // This runs after the move, so an element's descendants are visited inside its
                     // layer group. Any visual ones among them are lifted into top-level layer
@@ -138,10 +139,9 @@ namespace Nameplates
                         CornerNumber = number;
                         CornerType = letter;
 
-                        // Drops the trailing characters that the number and letter take in the line
-                        // so the new values can be appended, e.g. "Corner 12B" with NewCorner "8"
-                        // becomes "Corner 8B".
-                        string linezero = line.Remove(line.Length - match.Groups[1].Length - match.Groups[2].Length);
+                        // Drops the line from where the number starts so the new values can be
+                        // appended, e.g. "Corner 12 B" with NewCorner "8" becomes "Corner 8B".
+                        string linezero = line.Remove(match.Success ? match.Groups[1].Index : line.Length);
                         if (NewCorner != null) //overrite
                         {
                             CornerNumber = NewCorner;
@@ -181,7 +181,7 @@ namespace Nameplates
                             content = "Sep";
                             font = num;
 
-                            string linezero = line.Remove(line.Length - num.Length);
+                            string linezero = line.Remove(match.Groups["num"].Index);
                             if (!string.IsNullOrEmpty(NewSeparator))
                             {
                                 linezero += NewSeparator;
@@ -211,13 +211,14 @@ namespace Nameplates
                                 // A font may be hidden in the text after a trailing comma, detect that
                                 int lastComma = content.LastIndexOf(",");
                                 // Text after the last comma is taken as a font only when it is
-                                // within seven edits of a known font name. Otherwise the comma
-                                // stays in the text and the font later falls back to Arial. A
-                                // comma at index 0 counts as no comma.
+                                // fewer edits from a known font name than half its own length,
+                                // and at most seven. Otherwise the comma stays in the text and the
+                                // font later falls back to Arial. A comma at index 0 counts as no
+                                // comma.
                                 if (lastComma > 0)
                                 {
                                     string possibleFont = content.Substring(lastComma + 1).Trim();
-                                    if (Utils.BestFontDistance(possibleFont) < 8)
+                                    if (Utils.BestFontDistance(possibleFont) < Math.Min(8, possibleFont.Length / 2))
                                     {
                                         font = possibleFont;
                                         content = content.Substring(0, lastComma).Trim(' ', '\t');
@@ -261,7 +262,7 @@ namespace Nameplates
                                     if (lastComma > 0)
                                     {
                                         string possibleFont = content.Substring(lastComma + 1).Trim();
-                                        if (Utils.BestFontDistance(possibleFont) < 8)
+                                        if (Utils.BestFontDistance(possibleFont) < Math.Min(8, possibleFont.Length / 2))
                                         {
                                             font = possibleFont;
                                             content = content.Substring(0, lastComma).Trim(' ', '\t');
@@ -321,7 +322,7 @@ namespace Nameplates
                 if (CornerNumber == null && NewCorner != null) //override
                 {
                     CornerNumber = NewCorner;
-                    CornerType = "A";
+                    CornerType = NewBorder ?? "A";
                 }
 
                 if (CornerType == null && NewBorder != null) //override

@@ -33,9 +33,12 @@ namespace Nameplates.Tests
 
             // Only the digit the line holds is cut, not the default letter too.
             Assert.Equal(Text("Corner 8A"), ParseLinesBetter("Corner 5", NewCorner: "8"));
+            // A space between the number and the letter is cut with them.
+            Assert.Equal(Text("Corner 8B"), ParseLinesBetter("Corner 12 b", NewCorner: "8"));
 
             Assert.Equal(Text("Corner 6A", "line A"), ParseLinesBetter("line A", NewCorner: "6"));
             Assert.Equal(("6", "A"), (CornerNumber, CornerType));
+            Assert.Equal(Text("Corner 6C", "line A"), ParseLinesBetter("line A", NewBorder: "C", NewCorner: "6"));
         }
 
         [Fact]
@@ -47,6 +50,8 @@ namespace Nameplates.Tests
 
             Assert.Equal(Text("sep2"), ParseLinesBetter("sep1.4\nsep", NewSeparator: "2"));
             Assert.Equal(new[] { "2" }, LineFont);
+            // What follows the number, here a space, goes with it.
+            Assert.Equal(Text("sep2"), ParseLinesBetter("sep1.4 ", NewSeparator: "2"));
         }
 
         [Fact]
@@ -58,9 +63,12 @@ namespace Nameplates.Tests
 
             string installed = NameplateEngine.AllFontNames[0];
             string unknown = new string('#', 60);
-            ParseLinesBetter("line Hello, " + installed + "\nline Hi, " + unknown);
-            Assert.Equal(new[] { "Hello", "Hi, " + unknown }, LineText);
-            Assert.Equal(new[] { installed, "Arial" }, LineFont);
+            // Half of the shortest font name is too far from every name for its length.
+            string shortest = NameplateEngine.AllFontNames.OrderBy(n => n.Length).First();
+            string half = shortest.Substring(0, shortest.Length / 2);
+            ParseLinesBetter("line Hello, " + installed + "\nline Hi, " + unknown + "\nline So, " + half);
+            Assert.Equal(new[] { "Hello", "Hi, " + unknown, "So, " + half }, LineText);
+            Assert.Equal(new[] { installed, "Arial", "Arial" }, LineFont);
         }
 
         [Fact]
