@@ -229,8 +229,8 @@ public static class XcsProcessor
             bool hasFill   = fillAttr != "none" && !string.IsNullOrEmpty(fillAttr);
             bool hasStroke = strokeAttr != "none" && !string.IsNullOrEmpty(strokeAttr);
             // A path with neither fill nor stroke is treated as filled, matching the SVG default
-            // fill.
-            if (!hasFill && !hasStroke) hasFill = true;
+            // fill; one whose fill is set to none draws nothing and is skipped.
+            if (!hasFill && !hasStroke) { if (fillAttr == "none") continue; hasFill = true; }
 
             string rgb     = hasFill ? fillAttr! : strokeAttr!;
             // Repeats the red and blue filter because the first pass used stroke for unfilled
@@ -342,7 +342,7 @@ public static class XcsProcessor
                         var (nx, ny) = m.Apply(x, y);
                         // Coordinates after the first pair of a moveto are linetos, so a moveto
                         // always opens a new segment with an M command.
-                        sb.Append(first ? (C == 'M' ? "M" : "L") : " ");
+                        sb.Append(first ? C.ToString() : " ");
                         sb.Append($"{F(nx)},{F(ny)}");
                         cx = x; cy = y;
                         if (C == 'M') { sx = cx; sy = cy; }
@@ -538,6 +538,8 @@ public static class XcsProcessor
     private static void CollectPaths(XElement e, Mtx parentMat,
         List<(XElement, Mtx)> out_)
     {
+        // What a <defs> holds, such as clip paths and markers, is never drawn by itself.
+        if (e.Name.LocalName == "defs") return;
         var tfAttr = ((string?)e.Attribute("transform") ?? "").Trim();
         var local  = string.IsNullOrEmpty(tfAttr) ? Mtx.Identity : ParseTransforms(tfAttr);
         // The parent matrix is applied after the local one, so a child's transform acts first.

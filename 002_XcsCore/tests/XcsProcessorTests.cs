@@ -83,6 +83,7 @@ public class XcsProcessorTests : IDisposable
             <path d="M10,0 L20,10" transform="rotate(90)"/>
             <path d="M0,0 L1,1" transform="matrix(1,0,0,1,5,6)"/>
             <g transform="translate(10,0)"><g transform="scale(2)"><path d="M1,1 L2,2"/></g></g>
+            <path d="M0,0 Q10,10 20,0 T40,0" transform="translate(10,0)"/>
             """);
 
         var added = NewDisplays(root);
@@ -92,6 +93,7 @@ public class XcsProcessorTests : IDisposable
         AssertBox(added[3], 5, 6, 1, 1);
         // The inner scale acts first: (1,1)-(2,2) becomes (2,2)-(4,4), then moves right by 10.
         AssertBox(added[4], 12, 2, 2, 2);
+        Assert.Equal("M10,0Q20,10 30,0T50,0", (string)added[5]["dPath"]!);
     }
 
     [Fact]
@@ -125,10 +127,12 @@ public class XcsProcessorTests : IDisposable
             <path d="M10,10 L20,20" fill="#000000" stroke="#ff0000"/>
             <path d="M30,30 L40,40"/>
             <path d="M50,50 L60,60" style="fill:none;stroke:#00ff00"/>
+            <path d="M70,70 L80,80" fill="none"/>
+            <defs><clipPath><path d="M0,0 L500,500"/></clipPath></defs>
             """);
 
         // The blue-filled path is dropped though its stroke is black; the red stroke does not make
-        // a frame since the fill is black.
+        // a frame since the fill is black. A path with no paint and one in defs are not drawn.
         var added = NewDisplays(root);
         Assert.Equal(3, added.Count);
         AssertBox(added[0], 10, 10, 10, 10);
