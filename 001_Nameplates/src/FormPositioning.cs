@@ -9,7 +9,7 @@ namespace Nameplates
     public static class FormPositioning
     {
         /// <summary>
-        /// Position formToPosition next to the given button (prefers right).
+        /// Position formToPosition next to the given button (prefers right; left when preferRight is false).
         /// Falls back to left, below, above, or centered within the screen working area as needed.
         /// </summary>
         public static void PositionFormRelativeToButton(Form formToPosition, Control button, int gap = 1, bool preferRight = true)
@@ -36,6 +36,10 @@ namespace Nameplates
                 ("Top", new Rectangle(btnScreenRect.Left, btnScreenRect.Top - gap - formToPosition.Height, formToPosition.Width, formToPosition.Height)),
                 ("Above", new Rectangle(btnScreenRect.Left - gap - formToPosition.Width, btnScreenRect.Bottom - gap - formToPosition.Height, formToPosition.Width, formToPosition.Height)),
             };
+            if (!preferRight)
+            {
+                (candidates[0], candidates[1]) = (candidates[1], candidates[0]);
+            }
 
             Rectangle? fits = null;
             foreach (var c in candidates)
