@@ -10,7 +10,7 @@ namespace Nameplates
     {
         /// <summary>
         /// Position formToPosition next to the given button (prefers right; left when preferRight is false).
-        /// Falls back to left, below, above, or centered within the screen working area as needed.
+        /// Falls back to the other side, below, above, or centered within the screen working area as needed.
         /// </summary>
         public static void PositionFormRelativeToButton(Form formToPosition, Control button, int gap = 1, bool preferRight = true)
         {
