@@ -107,10 +107,10 @@ namespace Nameplates
                 if (string.IsNullOrWhiteSpace(input))
                     return null;
 
-                var bob = new System.Text.StringBuilder();
+                var output = new System.Text.StringBuilder();
                 // Blank lines are dropped here, but lines holding only spaces are kept.
                 var lines = input.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-                // **Ensure Corner line appears first**
+                // Ensure Corner line appears first
                 bool CornerLineExists = false;
 
                 foreach (var line in lines)
@@ -141,7 +141,7 @@ namespace Nameplates
 
                         // Drops the line from where the number starts so the new values can be
                         // appended, e.g. "Corner 12 B" with NewCorner "8" becomes "Corner 8B".
-                        string linezero = line.Remove(match.Success ? match.Groups[1].Index : line.Length);
+                        string rebuiltLine = line.Remove(match.Success ? match.Groups[1].Index : line.Length);
                         if (NewCorner != null) //overrite
                         {
                             CornerNumber = NewCorner;
@@ -151,19 +151,19 @@ namespace Nameplates
                         {
                             CornerType = NewBorder;
                         }
-                        linezero = linezero + CornerNumber + CornerType;
+                        rebuiltLine = rebuiltLine + CornerNumber + CornerType;
                         content = null;
                         font = null;
                         // The rebuilt line is written only when an override is given; otherwise
                         // the original line is copied unchanged.
                         if (NewCorner != null || NewBorder != null)
                         {
-                            bob.AppendLine(linezero);
+                            output.AppendLine(rebuiltLine);
 
                         }
                         else if (NewCorner != "0")
                         {
-                            bob.AppendLine(line);
+                            output.AppendLine(line);
                         }
                     }
                     else if (line.StartsWith("sep", StringComparison.OrdinalIgnoreCase))
@@ -181,16 +181,16 @@ namespace Nameplates
                             content = "Sep";
                             font = num;
 
-                            string linezero = line.Remove(match.Groups["num"].Index);
+                            string rebuiltLine = line.Remove(match.Groups["num"].Index);
                             if (!string.IsNullOrEmpty(NewSeparator))
                             {
-                                linezero += NewSeparator;
+                                rebuiltLine += NewSeparator;
                                 font = NewSeparator;
-                                bob.AppendLine(linezero);
+                                output.AppendLine(rebuiltLine);
                             }
                             else
                             {
-                                bob.AppendLine(line);
+                                output.AppendLine(line);
                             }
                         }
                     }
@@ -238,11 +238,11 @@ namespace Nameplates
                             if (!string.IsNullOrEmpty(newFont) && LineNumber == LineText.Count)
                             {
                                 font = newFont;
-                                bob.AppendLine("line " + content + ", font " + newFont);
+                                output.AppendLine("line " + content + ", font " + newFont);
                             }
                             else
                             {
-                                bob.AppendLine(line);
+                                output.AppendLine(line);
                             }
                         }
                         else if (formatting)
@@ -279,11 +279,11 @@ namespace Nameplates
                                 if (!string.IsNullOrEmpty(newFont) && LineNumber == LineText.Count)
                                 {
                                     font = newFont;
-                                    bob.AppendLine(content + ", font " + newFont);
+                                    output.AppendLine(content + ", font " + newFont);
                                 }
                                 else
                                 {
-                                    bob.AppendLine(line);
+                                    output.AppendLine(line);
                                 }
 
 
@@ -331,16 +331,16 @@ namespace Nameplates
                 }
 
 
-                // **Apply Corner override**
+                // Apply Corner override
                 if (!CornerLineExists)
                 {
                     // With no corner line in the input, an override adds one at the top, e.g.
                     // NewCorner "6" alone gives "Corner 6A".
                     if (CornerNumber != null || CornerType != null)
-                        bob.Insert(0, "Corner " + CornerNumber + CornerType + Environment.NewLine);
+                        output.Insert(0, "Corner " + CornerNumber + CornerType + Environment.NewLine);
                 }
 
-                return bob.ToString();
+                return output.ToString();
             }
         }
 
