@@ -318,7 +318,7 @@ public static class XcsProcessor
         double sx   = 0, sy = 0;
 
         // Relative values are offset from the current point before the matrix is applied.
-        double q(double v, double origin, ref bool rel) => rel ? origin + v : v;
+        double Absolute(double v, double origin, bool rel) => rel ? origin + v : v;
         void Flush()
         {
             bool rel = char.IsLower(cmd);
@@ -338,7 +338,7 @@ public static class XcsProcessor
                 {
                     case 'L' or 'M' or 'T':
                     {
-                        double x = q(nums[i], cx, ref rel), y = q(nums[i+1], cy, ref rel);
+                        double x = Absolute(nums[i], cx, rel), y = Absolute(nums[i+1], cy, rel);
                         var (nx, ny) = m.Apply(x, y);
                         // Coordinates after the first pair of a moveto are linetos, so a moveto
                         // always opens a new segment with an M command.
@@ -350,23 +350,23 @@ public static class XcsProcessor
                     }
                     case 'H':
                     {
-                        double x = q(nums[i], cx, ref rel);
+                        double x = Absolute(nums[i], cx, rel);
                         var (nx, ny) = m.Apply(x, cy);
                         sb.Append(first ? "L" : " L"); sb.Append($"{F(nx)},{F(ny)}");
                         cx = x; break;
                     }
                     case 'V':
                     {
-                        double y = q(nums[i], cy, ref rel);
+                        double y = Absolute(nums[i], cy, rel);
                         var (nx, ny) = m.Apply(cx, y);
                         sb.Append(first ? "L" : " L"); sb.Append($"{F(nx)},{F(ny)}");
                         cy = y; break;
                     }
                     case 'C':
                     {
-                        double x1=q(nums[i],cx,ref rel), y1=q(nums[i+1],cy,ref rel);
-                        double x2=q(nums[i+2],cx,ref rel), y2=q(nums[i+3],cy,ref rel);
-                        double x3=q(nums[i+4],cx,ref rel), y3=q(nums[i+5],cy,ref rel);
+                        double x1=Absolute(nums[i],cx,rel), y1=Absolute(nums[i+1],cy,rel);
+                        double x2=Absolute(nums[i+2],cx,rel), y2=Absolute(nums[i+3],cy,rel);
+                        double x3=Absolute(nums[i+4],cx,rel), y3=Absolute(nums[i+5],cy,rel);
                         var (nx1,ny1)=m.Apply(x1,y1); var (nx2,ny2)=m.Apply(x2,y2); var (nx3,ny3)=m.Apply(x3,y3);
                         sb.Append(first ? "C" : " C");
                         sb.Append($"{F(nx1)},{F(ny1)} {F(nx2)},{F(ny2)} {F(nx3)},{F(ny3)}");
@@ -374,8 +374,8 @@ public static class XcsProcessor
                     }
                     case 'S':
                     {
-                        double x1=q(nums[i],cx,ref rel), y1=q(nums[i+1],cy,ref rel);
-                        double x2=q(nums[i+2],cx,ref rel), y2=q(nums[i+3],cy,ref rel);
+                        double x1=Absolute(nums[i],cx,rel), y1=Absolute(nums[i+1],cy,rel);
+                        double x2=Absolute(nums[i+2],cx,rel), y2=Absolute(nums[i+3],cy,rel);
                         var (nx1,ny1)=m.Apply(x1,y1); var (nx2,ny2)=m.Apply(x2,y2);
                         sb.Append(first ? "S" : " S");
                         sb.Append($"{F(nx1)},{F(ny1)} {F(nx2)},{F(ny2)}");
@@ -385,8 +385,8 @@ public static class XcsProcessor
                     }
                     case 'Q':
                     {
-                        double x1=q(nums[i],cx,ref rel), y1=q(nums[i+1],cy,ref rel);
-                        double x2=q(nums[i+2],cx,ref rel), y2=q(nums[i+3],cy,ref rel);
+                        double x1=Absolute(nums[i],cx,rel), y1=Absolute(nums[i+1],cy,rel);
+                        double x2=Absolute(nums[i+2],cx,rel), y2=Absolute(nums[i+3],cy,rel);
                         var (nx1,ny1)=m.Apply(x1,y1); var (nx2,ny2)=m.Apply(x2,y2);
                         sb.Append(first ? "Q" : " Q");
                         sb.Append($"{F(nx1)},{F(ny1)} {F(nx2)},{F(ny2)}");
@@ -400,7 +400,7 @@ public static class XcsProcessor
                         double ry=Math.Abs(nums[i+1])*Math.Sqrt(m.C*m.C+m.D*m.D);
                         double rot=nums[i+2];
                         int    lg=(int)nums[i+3], sw=(int)nums[i+4];
-                        double x  = q(nums[i+5],cx,ref rel), y=q(nums[i+6],cy,ref rel);
+                        double x  = Absolute(nums[i+5],cx,rel), y=Absolute(nums[i+6],cy,rel);
                         // A mirroring matrix (negative determinant) reverses direction, so the
                         // sweep flag is flipped.
                         if (m.A * m.D - m.B * m.C < 0) sw = 1 - sw;
@@ -446,14 +446,14 @@ public static class XcsProcessor
             @"[MmZzLlHhVvCcSsQqTtAa]|[-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?"))
         {
             if (char.IsLetter(tok.Value[0]))
-            { Cmd(cmd,nums,pts,ref cx,ref cy,ref sx,ref sy); nums.Clear(); cmd=tok.Value[0]; }
+            { AddCommandPoints(cmd,nums,pts,ref cx,ref cy,ref sx,ref sy); nums.Clear(); cmd=tok.Value[0]; }
             else nums.Add(double.Parse(tok.Value, System.Globalization.CultureInfo.InvariantCulture));
         }
-        Cmd(cmd,nums,pts,ref cx,ref cy,ref sx,ref sy);
+        AddCommandPoints(cmd,nums,pts,ref cx,ref cy,ref sx,ref sy);
         return pts;
     }
 
-    private static void Cmd(char cmd,List<double> nums,List<(double,double)> pts,
+    private static void AddCommandPoints(char cmd,List<double> nums,List<(double,double)> pts,
         ref double cx,ref double cy,ref double sx,ref double sy)
     {
         bool rel=char.IsLower(cmd); char C=char.ToUpper(cmd);
@@ -536,7 +536,7 @@ public static class XcsProcessor
     }
 
     private static void CollectPaths(XElement e, Mtx parentMat,
-        List<(XElement, Mtx)> out_)
+        List<(XElement, Mtx)> paths)
     {
         // What a <defs> holds, such as clip paths and markers, is never drawn by itself.
         if (e.Name.LocalName == "defs") return;
@@ -546,10 +546,10 @@ public static class XcsProcessor
         var myMat  = parentMat.Multiply(local);
 
         if (e.Name.LocalName == "path")
-            out_.Add((e, myMat));
+            paths.Add((e, myMat));
 
         foreach (var child in e.Elements())
-            CollectPaths(child, myMat, out_);
+            CollectPaths(child, myMat, paths);
     }
 
     /// <summary>
